@@ -169,7 +169,7 @@ static void WriteProductionAppSettings(string serviceDir, InstallerOptions optio
             LogMaxEntriesPerPoll = 25,
             LogMaxAgeDays = 90,
             HostUrl = duplicatiHostUrl,
-            WorkingDirectory = duplicatiInstallDir,
+            InstallPath = duplicatiInstallDir,
             ServerUtilPath = Path.Combine(duplicatiInstallDir, "Duplicati.CommandLine.ServerUtil.exe"),
             ServerDataFolder = duplicatiServerDataFolder
         }

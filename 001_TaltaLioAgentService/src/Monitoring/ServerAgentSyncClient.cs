@@ -376,7 +376,7 @@ public sealed class ServerAgentSyncClient
         // the hostname when that cannot be read.
         hardwareId = ResolveHardwareId(snapshot.Hostname);
         var localIpAddress = ResolveLocalIpAddress();
-        var request = new DeviceRegistrationRequest(snapshot.Hostname, snapshot.AgentVersion, snapshot.CompanyName, hardwareId, localIpAddress);
+        var request = new DeviceRegistrationRequest(Guid.Empty, Guid.Empty, snapshot.CompanyName, hardwareId, snapshot.Hostname, snapshot.OperatingSystem, snapshot.AgentVersion, snapshot.DuplicatiVersion, localIpAddress);
         using var response = await httpClient.PostAsJsonAsync($"{serverUrl.TrimEnd('/')}/api/devices/register", request, cancellationToken);
         if (response.StatusCode is System.Net.HttpStatusCode.Conflict or System.Net.HttpStatusCode.NotFound)
         {

@@ -1,0 +1,3 @@
+namespace TaltaLio.Agent.Service;
+
+public sealed record AgentUiSettings(string Theme, string Language);
