@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
@@ -15,6 +17,25 @@ public static class StubServer
         var app = build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. settings]);
         await app.StartAsync();
         return (app, app.Urls.First().TrimEnd('/') + "/");
+    }
+
+    /// <summary>
+    /// What the management server stand-in holds: one object per device.
+    /// </summary>
+    public static async Task<JsonArray> GetDevicesAsync(string url)
+    {
+        using var client = new HttpClient();
+        return (await client.GetFromJsonAsync<JsonArray>(url + "api/devices"))!;
+    }
+
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(await condition());
     }
 }
 
