@@ -55,13 +55,16 @@ public static class ManagementServerApp
 
         var releaseVersion = app.Configuration["Release:Version"];
         var releaseFile = app.Configuration["Release:File"];
+        // Release:Sha256, when set, is served instead of the true hash, to stand in for a corrupted
+        // or tampered release.
+        var releaseSha256 = app.Configuration["Release:Sha256"];
         app.MapGet("/api/agent/releases/latest", (HttpRequest request) => releaseVersion is null || releaseFile is null
             ? Results.NotFound()
             : Results.Ok(new
             {
                 version = releaseVersion,
                 downloadUrl = $"{request.Scheme}://{request.Host}/api/agent/releases/download",
-                sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(releaseFile)))
+                sha256 = releaseSha256 ?? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(releaseFile)))
             }));
         app.MapGet("/api/agent/releases/download", () => releaseFile is null ? Results.NotFound() : Results.File(releaseFile, "application/octet-stream"));
         return app;
