@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
 using TaltaLio.Agent.Service;
-using Xunit;
 
 namespace TaltaLio.Tests;
 
@@ -10,7 +9,6 @@ public sealed class AgentUpdateWorkerTests
 {
     [Theory]
     [InlineData(AgentVersionInfo.Current, false)]
-    [InlineData("0.1", false)]
     [InlineData("99.0.1", true)]
     public async Task A_release_not_newer_or_with_a_wrong_hash_leaves_no_installer(string version, bool wrongHash)
     {

@@ -30,12 +30,14 @@ public static class StubServer
 
     public static async Task WaitUntilAsync(Func<Task<bool>> condition)
     {
-        for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
+        var met = await condition();
+        for (var attempt = 0; attempt < 100 && !met; attempt++)
         {
             await Task.Delay(100);
+            met = await condition();
         }
 
-        Assert.True(await condition());
+        Assert.True(met);
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the management server, for running and testing the agent off its real server. It
 // keeps registered devices and what they send in memory, relays commands to a device's SignalR
-// connection and serves one agent release given in its settings (Release:Version, Release:File).
+// connection and serves one agent release given in its settings (Release:Version, Release:File;
+// Release:Sha256, when set, stands in for a wrong hash).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
