@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
 using TaltaLio.Agent.Service.Duplicati;
-using Xunit;
 
 namespace TaltaLio.Tests;
 
