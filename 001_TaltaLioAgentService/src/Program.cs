@@ -2,6 +2,7 @@ using TaltaLio.Agent.Service;
 using TaltaLio.Agent.Service.Duplicati;
 using TaltaLio.Agent.Service.LocalApi;
 using TaltaLio.Agent.Service.Monitoring;
+using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Serilog;
 
@@ -50,6 +51,20 @@ app.Use(async (context, next) =>
     if (context.Request.Headers.ContainsKey("Access-Control-Request-Private-Network"))
     {
         context.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
+    }
+
+    await next();
+});
+// CORS only hides the response from a foreign page; its request would still run. A request whose
+// Origin the console policy does not allow is therefore refused before it reaches an endpoint.
+var corsPolicyProvider = app.Services.GetRequiredService<ICorsPolicyProvider>();
+app.Use(async (context, next) =>
+{
+    var origin = context.Request.Headers.Origin.ToString();
+    if (origin.Length > 0 && !(await corsPolicyProvider.GetPolicyAsync(context, "local-console"))!.IsOriginAllowed(origin))
+    {
+        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+        return;
     }
 
     await next();

@@ -232,7 +232,7 @@ static void CreateService(string serviceDir)
         throw new FileNotFoundException("Agent service executable was not found.", exePath);
     }
 
-    Run("sc.exe", $"create {serviceName} binPath= \"{exePath}\" DisplayName= \"Miriro Backup Agent\" start= auto");
+    Run("sc.exe", $"create {serviceName} binPath= \"\\\"{exePath}\\\"\" DisplayName= \"Miriro Backup Agent\" start= auto");
     Run("sc.exe", $"description {serviceName} \"Monitors Windows health and controls Duplicati for Miriro Backup Console.\"");
     // On failure, the service restarts after 60 seconds, up to three times. The failure count
     // resets after 60 seconds without failures.
@@ -516,7 +516,8 @@ static void RestartAsAdministrator(string[] args)
 }
 
 // Arguments without spaces or quotes pass through unchanged. Others are wrapped in quotes with
-// inner quotes backslash-escaped, so "--company-name" followed by "A B" arrives as one value.
+// inner quotes backslash-escaped and trailing backslashes doubled, so "--company-name" followed by
+// "A B" arrives as one value and a closing "\" does not escape the closing quote.
 static string EscapeArgument(string value)
 {
     if (!value.Contains(' ') && !value.Contains('"'))
@@ -524,7 +525,8 @@ static string EscapeArgument(string value)
         return value;
     }
 
-    return "\"" + value.Replace("\"", "\\\"") + "\"";
+    var escaped = value.Replace("\"", "\\\"");
+    return "\"" + escaped + new string('\\', escaped.Length - escaped.TrimEnd('\\').Length) + "\"";
 }
 
 static void TryDelete(string path)
