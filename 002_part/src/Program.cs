@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 return RunInstaller(args);
 
@@ -516,8 +517,8 @@ static void RestartAsAdministrator(string[] args)
 }
 
 // Arguments without spaces or quotes pass through unchanged. Others are wrapped in quotes with
-// inner quotes backslash-escaped and trailing backslashes doubled, so "--company-name" followed by
-// "A B" arrives as one value and a closing "\" does not escape the closing quote.
+// inner quotes backslash-escaped and the backslashes before a quote or the end doubled, so
+// "--company-name" followed by "A B" arrives as one value and a closing "\" stays a backslash.
 static string EscapeArgument(string value)
 {
     if (!value.Contains(' ') && !value.Contains('"'))
@@ -525,8 +526,11 @@ static string EscapeArgument(string value)
         return value;
     }
 
-    var escaped = value.Replace("\"", "\\\"");
-    return "\"" + escaped + new string('\\', escaped.Length - escaped.TrimEnd('\\').Length) + "\"";
+    var escaped = Regex.Replace(
+        value,
+        @"(\\*)(""|$)",
+        match => match.Groups[1].Value + match.Groups[1].Value + (match.Groups[2].Length > 0 ? "\\\"" : ""));
+    return "\"" + escaped + "\"";
 }
 
 static void TryDelete(string path)
